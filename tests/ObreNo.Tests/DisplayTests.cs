@@ -61,9 +61,8 @@ namespace ObreNo
         {
             var tft = new byte[length];
             new Random(length).NextBytes(tft);
-            if (length >= 64)
-                for (int i = 0; i < 4; i++)
-                    tft[60 + i] = (byte)(declared >> (8 * i));
+            for (int i = 0; i < 4; i++)
+                tft[60 + i] = (byte)(declared >> (8 * i));
             return tft;
         }
     }
