@@ -60,7 +60,7 @@ namespace ObreNo
 
         // Плата по умолчанию, если в board.txt ничего не указано
         public const string DefaultFqbn = "esp8266:esp8266:nodemcuv2";
-        public const string Esp8266IndexUrl = "http://arduino.esp8266.com/stable/package_esp8266com_index.json";
+        public const string Esp8266IndexUrl = "https://arduino.esp8266.com/stable/package_esp8266com_index.json";
         public const string CorePackage = "esp8266:esp8266@3.1.2";
         public static readonly string[] Libraries = { "PubSubClient@2.8", "ModbusMaster@2.0.1" };
         public static readonly string[] LibraryDirs = { "PubSubClient", "ModbusMaster" };

@@ -387,8 +387,7 @@ namespace ObreNo
             psi.EnvironmentVariables["ARDUINO_DIRECTORIES_USER"] = EspTools.UserDir;
             // The additional board index supplies the esp8266 core, which the core commands below
             // need.
-            psi.EnvironmentVariables["ARDUINO_BOARD_MANAGER_ADDITIONAL_URLS"] =
-                "http://arduino.esp8266.com/stable/package_esp8266com_index.json";
+            psi.EnvironmentVariables["ARDUINO_BOARD_MANAGER_ADDITIONAL_URLS"] = EspTools.Esp8266IndexUrl;
             Log("\n$ arduino-cli " + args + "\n");
             var outSb = new StringBuilder();
             using (var p = new Process { StartInfo = psi, EnableRaisingEvents = true })
@@ -1226,20 +1225,22 @@ namespace ObreNo
             try
             {
                 Log("[i] Устанавливаю драйвер CP210x (pnputil)…\n");
-                var p = Process.Start(psi);
-                await Task.Run(() => p.WaitForExit());
-                // 3010 means the driver was installed but a reboot is required, so it also counts
-                // as success.
-                if (p.ExitCode == 0 || p.ExitCode == 3010)
+                using (var p = Process.Start(psi))
                 {
-                    Log("[ok] Драйвер CP210x установлен ✓\n");
-                    MessageBox.Show("Драйвер CP2102 установлен. Переподключите переходник.", "Драйвер CP2102", MessageBoxButton.OK, MessageBoxImage.Information);
-                }
-                else
-                {
-                    Log("[!] pnputil завершился с кодом " + p.ExitCode + "\n");
-                    MessageBox.Show("pnputil завершился с кодом " + p.ExitCode + ".\n\nЗапасной способ: правый клик по файлу\n" + inf + "\n→ «Установить».",
-                        "Драйвер CP2102", MessageBoxButton.OK, MessageBoxImage.Warning);
+                    await Task.Run(() => p.WaitForExit());
+                    // 3010 means the driver was installed but a reboot is required, so it also
+                    // counts as success.
+                    if (p.ExitCode == 0 || p.ExitCode == 3010)
+                    {
+                        Log("[ok] Драйвер CP210x установлен ✓\n");
+                        MessageBox.Show("Драйвер CP2102 установлен. Переподключите переходник.", "Драйвер CP2102", MessageBoxButton.OK, MessageBoxImage.Information);
+                    }
+                    else
+                    {
+                        Log("[!] pnputil завершился с кодом " + p.ExitCode + "\n");
+                        MessageBox.Show("pnputil завершился с кодом " + p.ExitCode + ".\n\nЗапасной способ: правый клик по файлу\n" + inf + "\n→ «Установить».",
+                            "Драйвер CP2102", MessageBoxButton.OK, MessageBoxImage.Warning);
+                    }
                 }
             }
             catch (Exception ex)
