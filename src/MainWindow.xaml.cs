@@ -444,7 +444,7 @@ namespace ObreNo
                 int code = (await RunCliAsync("core update-index")).code;
                 if (code == 0) code = (await RunCliAsync("lib update-index")).code;
                 // The core version is pinned, so every machine builds with the same esp8266 core.
-                if (code == 0) code = (await RunCliAsync("core install esp8266:esp8266@3.1.2")).code;
+                if (code == 0) code = (await RunCliAsync($"core install {EspTools.CorePackage}")).code;
                 foreach (var lib in EspTools.Libraries)
                 {
                     // Stops at the first failing step. A non-zero code from any earlier command
@@ -1012,8 +1012,8 @@ namespace ObreNo
         private int SelectedUploadBaud()
         {
             int idx = BaudBox.SelectedIndex;
-            // An out-of-range index falls back to 256000, the first entry of UploadBauds.
-            if (idx < 0 || idx >= UploadBauds.Length) return 256000;
+            // An out-of-range index falls back to the first entry of UploadBauds.
+            if (idx < 0 || idx >= UploadBauds.Length) return UploadBauds[0];
             return UploadBauds[idx];
         }
 
