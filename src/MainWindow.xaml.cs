@@ -1145,17 +1145,17 @@ namespace ObreNo
             {
                 using (var searcher = new ManagementObjectSearcher("SELECT PNPDeviceID FROM Win32_PnPEntity WHERE PNPDeviceID LIKE 'USB%'"))
                 {
-                    bool ad = false, cp = false;
+                    bool ch = false, cp = false;
                     foreach (ManagementObject o in searcher.Get())
                     {
                         string pnp = (o["PNPDeviceID"] as string ?? "").ToUpperInvariant();
-                        if (pnp.Contains("VID_1A86") || pnp.Contains("VID_4348") || pnp.Contains("VID_9986")) ad = true;
+                        if (pnp.Contains("VID_1A86") || pnp.Contains("VID_4348") || pnp.Contains("VID_9986")) ch = true;
                         if (pnp.Contains("VID_10C4")) cp = true;
                     }
                     // A chip is reported only when adapters of exactly one family are plugged in.
                     // Both families or none give null, which leads to the explicit question.
-                    if (ad && !cp) return "CH340";
-                    if (cp && !ad) return "CP210x";
+                    if (ch && !cp) return "CH340";
+                    if (cp && !ch) return "CP210x";
                 }
             }
             catch { }
