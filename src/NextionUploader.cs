@@ -299,7 +299,7 @@ namespace ObreNo
                 {
                     num[numLen++] = (byte)b;
                     if (numLen == 4)
-                        return (long)(num[0] | (num[1] << 8) | (num[2] << 16) | ((long)num[3] << 24));
+                        return num[0] | (num[1] << 8) | (num[2] << 16) | ((long)num[3] << 24);
                 }
                 else if (b == Ack)
                     return 0;
