@@ -35,7 +35,7 @@ namespace ObreNo
             "A fatal esptool", "fatal error occurred", "Failed uploading",
             "Failed to connect", "Timed out waiting"
         };
-        // Строки, которые подтверждают успешную запись (хеш считан с дисплея)
+        // Строки, которые подтверждают успешную запись (хеш считан с модуля)
         private static readonly string[] UploadSuccessMarkers =
         {
             "Hash of data verified", "Hard resetting"
@@ -509,7 +509,7 @@ namespace ObreNo
                 Log($"[i] ПО: {brand.Name} · Device ID: {deviceId} · Wi-Fi: {wifiSsid} · плата: {fqbn}\n");
                 SetStatus("Компиляция…", ClrBlue, true);
                 var comp = await RunCliAsync($"compile --fqbn {fqbn} \"{sketch}\"");
-                // THE WATCH: без успешной компиляции НЕ запускать upload.
+                // Без успешной компиляции НЕ запускать upload.
                 if (comp.code != 0)
                     throw new NextionException("Ошибка компиляции — подробности в логе выше.");
 
@@ -524,7 +524,7 @@ namespace ObreNo
                         if (m.Success)
                             SafeUi(() => StatusBanner.Text = $"Загрузка в модуль — {m.Groups[1].Value}%");
                     });
-                // THE WATCH: кода возврата ОБЯЗАТЕЛЬНО == 0 И в выводе —
+                // Код возврата ОБЯЗАТЕЛЬНО == 0 И в выводе —
                 // явный маркер успеха и нет ни одного маркера ошибки.
                 if (up.code != 0 || !UploadLooksSuccessful(up.output))
                     throw new NextionException(
